@@ -1,0 +1,7 @@
+namespace DeviceConfiguration
+{
+    public enum CfgResultCode
+    {
+        SUCCESS
+    }
+}
