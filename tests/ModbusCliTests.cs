@@ -9,14 +9,9 @@ namespace DeviceConfiguration.Tests
 {
     public class ModbusCliTests
     {
-        private static TSElement Ts(params uint[] ids)
+        private static ObservableCollection<TeleElement> Tele(params uint[] ids)
         {
-            return new TSElement { TeleElements = new ObservableCollection<TeleElement>(ids.Select(id => new TeleElement { SignalIdentifier = id })) };
-        }
-
-        private static TIElement Ti(params uint[] ids)
-        {
-            return new TIElement { TeleElements = new ObservableCollection<TeleElement>(ids.Select(id => new TeleElement { SignalIdentifier = id })) };
+            return new ObservableCollection<TeleElement>(ids.Select(id => new TeleElement { SignalIdentifier = id }));
         }
 
         private static DeviceClient Device(string name, params ICardDataElement[] elements)
@@ -39,13 +34,14 @@ namespace DeviceConfiguration.Tests
             var north = new ClientModbus();
             north.CommonSettingsClient.ClientIdentifier = 1;
             north.CommonSettingsClient.ClientName = "North";
-            north.DeviceClientList.Add(Device("Meter", Ts(0x01001101, 0x01002201), Ti(0x02001101, 0x02002201, 0x02003301),
+            north.DeviceClientList.Add(Device("Meter", new TSElement { TeleElements = Tele(0x01001101, 0x01002201) },
+                new TIElement { TeleElements = Tele(0x02001101, 0x02002201, 0x02003301) },
                 new TUElement { SignalIdentifiers = 0x03001101 }, new TS2Element { SignalIdentifiers = 0x04001101 }));
             var south = new ClientModbus();
             south.CommonSettingsClient.ClientIdentifier = 2;
             south.CommonSettingsClient.ClientName = "South";
             south.CommonSettingsClient.ResponseTimeout = 750;
-            south.DeviceClientList.Add(Device("Relay", Ts(0x01004401), new TUElement { SignalIdentifiers = 0x03004401 }));
+            south.DeviceClientList.Add(Device("Relay", new TSElement { TeleElements = Tele(0x01004401) }, new TUElement { SignalIdentifiers = 0x03004401 }));
             config.ClientModbusList.Add(north);
             config.ClientModbusList.Add(south);
             return config;
