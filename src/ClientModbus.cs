@@ -1,7 +1,6 @@
 using DeviceConfiguration;
 using System.Linq;
 using System;
-using System.Collections.Generic;
 using System.Text;
 using System.Collections.ObjectModel;
 using Helpers;

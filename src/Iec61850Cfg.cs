@@ -1,7 +1,6 @@
 using DeviceConfiguration;
 using DeviceConfiguration.Sections;
 using DeviceConfiguration.Utils;
-using Helpers;
 using System.Linq;
 using System;
 using System.Text;
@@ -43,7 +42,7 @@ namespace Configuration.Sections
                     .Trim('\0');
 
             FileData = new byte[fileLength];
-            Array.Copy(bytes, (int)(offset + fileOffset), FileData, 0, fileLength);
+            Array.Copy(bytes, offset + fileOffset, FileData, 0, fileLength);
 
             UpdateData();
 

@@ -1,11 +1,9 @@
 using DeviceConfiguration;
 using DeviceConfiguration.Sections;
-using Helpers;
 using System;
 using System.Linq;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Collections.Concurrent;
 
 namespace Configuration.Sections
 {
