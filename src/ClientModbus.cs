@@ -179,12 +179,12 @@ namespace Configuration.Sections
             }
         }
 
-        public CfgResultCode FromByteArray(byte[] bytes, int offset, int countCardDataDevices)
+        public CfgResultCode FromByteArray(byte[] bytes, int offset, int countCardDataElements)
         {
 
             ElementCardDataList.SuspendNotifications();
             ElementCardDataList.Clear();
-            for (int i = 0; i < countCardDataDevices; ++i)
+            for (int i = 0; i < countCardDataElements; ++i)
             {
                 var typeElement = bytes[offset];
                 switch (typeElement)
@@ -218,17 +218,17 @@ namespace Configuration.Sections
 
         public byte[] ToByteArray()
         {
-            byte[] firstPack = new byte[FullLength];
+            byte[] array = new byte[FullLength];
 
             var offset = 0;
-            foreach (var array in ElementCardDataList)
+            foreach (var element in ElementCardDataList)
             {
-                var bytes = array.ToByteArray(1);
-                bytes.CopyTo(firstPack, offset);
+                var bytes = element.ToByteArray(1);
+                bytes.CopyTo(array, offset);
                 offset += bytes.Length;
             }
 
-            return firstPack;
+            return array;
         }
 
         public SuspendableObservableCollection<ICardDataElement> CloneCardData()
