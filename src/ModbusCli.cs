@@ -64,10 +64,10 @@ namespace Configuration.Sections
             }
             return config;
         }
-        public void ChangeClientDevice(DeviceClient deviceClient, byte indentificatorOld, byte indentificatorNew)
+        public void ChangeClientDevice(DeviceClient deviceClient, byte identifierOld, byte identifierNew)
         {
-            var clientOld = ClientModbusList.FirstOrDefault(r => r.CommonSettingsClient.ClientIdentifier == indentificatorOld);
-            var clientNew = ClientModbusList.FirstOrDefault(r => r.CommonSettingsClient.ClientIdentifier == indentificatorNew);
+            var clientOld = ClientModbusList.FirstOrDefault(r => r.CommonSettingsClient.ClientIdentifier == identifierOld);
+            var clientNew = ClientModbusList.FirstOrDefault(r => r.CommonSettingsClient.ClientIdentifier == identifierNew);
             if (clientOld != null)
             {
                 clientOld.DeviceClientList.Remove(deviceClient);
