@@ -166,8 +166,7 @@ namespace Configuration.Sections
         }
         public bool CheckIdentifierInConfigFromMBServ(int type, uint signalIdentifier)
         {
-            var identifiers = GetHashSetByType(type);
-            return identifiers.Contains(signalIdentifier);
+            return GetHashSetByType(type).Contains(signalIdentifier);
         }
 
         public HashSet<uint> GetHashSetByType(int type)
